@@ -164,7 +164,8 @@ namespace ASP
             }
             catch (Exception ex)
             {
-                connectSocket1.Shutdown(SocketShutdown.Both);
+                if (connectSocket1.Connected)
+                    connectSocket1.Shutdown(SocketShutdown.Both);
                 connectSocket1.Close();
                 OnlineIPCache.removeSocket(ipAndport);
             }
