@@ -1,0 +1,96 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Npgsql;
+using Xunit;
+
+// Works as a device does, against the site that ./start started.
+public class DeviceTests
+{
+    static readonly string Site = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../src"));
+    const string Database = "Host=localhost;Database=program;Username=program;Password=program";
+
+    static string NewName() => Guid.NewGuid().ToString("N")[..8];
+
+    static string Report(string device, string state, string remark) =>
+        "0120261213105930" + device + "BIZ00001" + "SER001" + state + "Trans".PadRight(50) + remark.PadRight(44);
+
+    static TcpClient Send(byte[] message, TcpClient client = null)
+    {
+        client ??= new TcpClient("127.0.0.1", 1200);
+        client.GetStream().Write(Encoding.ASCII.GetBytes(Convert.ToBase64String(message)));
+        return client;
+    }
+
+    static TcpClient Send(string text, TcpClient client = null) => Send(Encoding.UTF8.GetBytes(text), client);
+
+    static T Poll<T>(Func<T> result) where T : class
+    {
+        for (var i = 0; i < 50; i++, Thread.Sleep(100))
+            if (result() is T found)
+                return found;
+        return null;
+    }
+
+    static string[] Row(string device)
+    {
+        using var connection = new NpgsqlConnection(Database);
+        connection.Open();
+        using var command = new NpgsqlCommand(
+            "SELECT IP, Date, Time, Device, BizNo, SerialNo, State, TransName, Remark FROM ClientState WHERE Device = @device", connection);
+        command.Parameters.AddWithValue("device", device);
+        using var reader = command.ExecuteReader();
+        if (!reader.Read())
+            return null;
+        var row = Enumerable.Range(0, 9).Select(reader.GetString).ToArray();
+        Assert.False(reader.Read());
+        return row;
+    }
+
+    [Fact]
+    public void StatusReportIsStoredAsOneRow()
+    {
+        string known = NewName(), unknown = NewName(), remark = @"it's a \ remark";
+        using var first = Send(Report(known, "04", remark));
+        using var second = Send(Report(unknown, "99", remark));
+
+        var port = ((IPEndPoint)first.Client.LocalEndPoint).Port;
+        Assert.Equal(new[] { "127.0.0.1:" + port, "", "2026/12/13 10:59:30", known, "BIZ00001", "SER001", "交易中",
+            "Trans".PadRight(50), remark.PadRight(44) }, Poll(() => Row(known)));
+        Assert.Equal("", Poll(() => Row(unknown))?[6]);
+    }
+
+    [Fact]
+    public void LogUploadIsSavedAsZipInTheSiteFolder()
+    {
+        var zip = new byte[] { 0x50, 0x4B, 3, 4, 0, 0xFF, 0xFE, 13, 10 };
+        foreach (var name in new[] { NewName().PadRight(28, 'x'), ("../" + NewName()).PadRight(28, 'x') })
+        {
+            var path = Path.Combine(Site, Path.GetFileName(name) + ".zip");
+            using var device = Send(Encoding.ASCII.GetBytes("logs" + name).Concat(zip).ToArray());
+            Assert.Equal(zip, Poll(() => File.Exists(path) && File.ReadAllBytes(path) is { Length: > 0 } saved ? saved : null));
+            File.Delete(path);
+            Assert.False(File.Exists(Path.Combine(Site, name + ".zip")));
+        }
+    }
+
+    [Fact]
+    public void UnreadableMessagesStoreNothingAndCloseOnlyTheirConnection()
+    {
+        using (var garbage = new TcpClient("127.0.0.1", 1200))
+        {
+            garbage.GetStream().Write("not Base64!"u8);
+            garbage.ReceiveTimeout = 5000;
+            Assert.Equal(0, garbage.GetStream().Read(new byte[1]));
+        }
+
+        string ignored = NewName(), later = NewName();
+        using var device = Send(Report(ignored, "01", "")[..133]);
+        Thread.Sleep(300);
+        Send("02" + Report(ignored, "01", "")[2..], device);
+        Thread.Sleep(300);
+        Send(Report(later, "01", ""), device);
+        Assert.NotNull(Poll(() => Row(later)));
+        Assert.Null(Row(ignored));
+    }
+}
