@@ -77,6 +77,15 @@ namespace ASP
             return value == null ? null : value.Replace("'", "''");
         }
 
+        //消息止于 = 补位所在的四个字符，无补位的止于其后无数据
+        private static int MessageEnd(Socket socket, byte[] buffer, int from, int received)
+        {
+            int padding = Array.IndexOf(buffer, (byte)'=', from, received - from);
+            if (padding >= 0)
+                return padding / 4 * 4 + 4 <= received ? padding / 4 * 4 + 4 : 0;
+            return received > 0 && (!socket.Poll(1000000, SelectMode.SelectRead) || socket.Available == 0) ? received : 0;
+        }
+
         private void ReceiveHandler(object connectSocket)
         {
             Socket olds = null;
@@ -92,14 +101,19 @@ namespace ASP
 
                 string receiveMsg = "";
                 byte[] receiveBuffer = new byte[1024 * 1000 * 100];
+                int received = 0;
 
                 while (true)
                 {
-                    int length = connectSocket1.Receive(receiveBuffer);
+                    int length = connectSocket1.Receive(receiveBuffer, received, receiveBuffer.Length - received, SocketFlags.None);
+                    int end, from = Math.Max(0, received - 3);
+                    received += length;
 
-                    if (length > 0)
+                    while (length > 0 && (end = MessageEnd(connectSocket1, receiveBuffer, from, received)) > 0)
                     {
-                        receiveMsg = Encoding.UTF8.GetString(receiveBuffer, 0, length);
+                        receiveMsg = Encoding.UTF8.GetString(receiveBuffer, 0, end);
+                        Buffer.BlockCopy(receiveBuffer, end, receiveBuffer, 0, received -= end);
+                        from = 0;
                         byte[] output = Convert.FromBase64String(receiveMsg);
                         receiveMsg = Encoding.UTF8.GetString(output);
 
@@ -154,7 +168,7 @@ namespace ASP
                         }
                        
                     }
-                    else
+                    if (length == 0)
                     {
                         connectSocket1.Close();
                         OnlineIPCache.removeSocket(ipAndport);

@@ -51,10 +51,15 @@ public class DeviceTests
     public void StatusReportIsStoredAsOneRow()
     {
         string known = NewName(), unknown = NewName(), remark = @"it's a \ remark";
-        using var first = Send(Report(known, "04", remark));
-        using var second = Send(Report(unknown, "99", remark));
+        // the first report split over two reads, the rest of it and the second in one read
+        var both = Encoding.ASCII.GetBytes(string.Concat(new[] { Report(unknown, "99", remark), Report(known, "04", remark) }
+            .Select(report => Convert.ToBase64String(Encoding.UTF8.GetBytes(report)))));
+        using var device = new TcpClient("127.0.0.1", 1200);
+        device.GetStream().Write(both, 0, 101);
+        Thread.Sleep(100);
+        device.GetStream().Write(both, 101, both.Length - 101);
 
-        var port = ((IPEndPoint)first.Client.LocalEndPoint).Port;
+        var port = ((IPEndPoint)device.Client.LocalEndPoint).Port;
         Assert.Equal(new[] { "127.0.0.1:" + port, "", "2026/12/13 10:59:30", known, "BIZ00001", "SER001", "交易中",
             "Trans".PadRight(50), remark.PadRight(44) }, Poll(() => Row(known)));
         Assert.Equal("", Poll(() => Row(unknown))?[6]);
