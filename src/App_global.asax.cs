@@ -91,11 +91,13 @@ namespace ASP
             Socket olds = null;
 
             Socket connectSocket1 = connectSocket as Socket;
-            IPEndPoint socketinfo = (IPEndPoint)connectSocket1.RemoteEndPoint;
-            string ipAndport = socketinfo.ToString();
+            string ipAndport = "";
 
             try
             {
+                IPEndPoint socketinfo = (IPEndPoint)connectSocket1.RemoteEndPoint;
+                ipAndport = socketinfo.ToString();
+
                 if (!OnlineIPCache.IsExistSocket(ipAndport, ref olds))
                     OnlineIPCache.AddSocket(ipAndport, connectSocket1);
 

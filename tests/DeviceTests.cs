@@ -80,8 +80,15 @@ public class DeviceTests
     }
 
     [Fact]
-    public void UnreadableMessagesStoreNothingAndCloseOnlyTheirConnection()
+    public void ErrorsStoreNothingAndStopOnlyTheirOwnConnection()
     {
+        // devices that reset their connection at once and while read
+        using var read = new TcpClient("127.0.0.1", 1200);
+        for (var i = 0; i < 20; i++)
+            new TcpClient("127.0.0.1", 1200).Client.Close(0);
+        Thread.Sleep(300);
+        read.Client.Close(0);
+
         using (var garbage = new TcpClient("127.0.0.1", 1200))
         {
             garbage.GetStream().Write("not Base64!"u8);
