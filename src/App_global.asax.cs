@@ -38,9 +38,7 @@ namespace ASP
 
         private void Application_Error(object sender, EventArgs e)
         {
-            Thread t = Application["acceptThread"] as Thread;
-            if (t != null)
-                t.Abort();
+
         }
 
         private void Session_Start(object sender, EventArgs e)

@@ -82,12 +82,13 @@ public class DeviceTests
     [Fact]
     public void ErrorsStoreNothingAndStopOnlyTheirOwnConnection()
     {
-        // devices that reset their connection at once and while read
+        // devices that reset their connection at once and while read, and a web request that fails
         using var read = new TcpClient("127.0.0.1", 1200);
         for (var i = 0; i < 20; i++)
             new TcpClient("127.0.0.1", 1200).Client.Close(0);
         Thread.Sleep(300);
         read.Client.Close(0);
+        Assert.Equal(HttpStatusCode.NotFound, new HttpClient().GetAsync("http://127.0.0.1:8080/missing").Result.StatusCode);
 
         using (var garbage = new TcpClient("127.0.0.1", 1200))
         {
