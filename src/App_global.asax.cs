@@ -27,6 +27,7 @@ namespace ASP
             t_accept.Start(serverSocket);
 
             Application["acceptThread"] = t_accept;
+            Application["serverSocket"] = serverSocket;
         }
 
         private void Application_End(object sender, EventArgs e)
@@ -34,6 +35,8 @@ namespace ASP
             Thread t = Application["acceptThread"] as Thread;
             if (t != null)
                 t.Abort();
+            //关闭端口，Accept 才会返回
+            (Application["serverSocket"] as Socket)?.Close();
         }
 
         private void Application_Error(object sender, EventArgs e)
