@@ -181,6 +181,7 @@ namespace ASP
             }
             catch (Exception ex)
             {
+                Console.Error.WriteLine(ipAndport + ": " + ex);
                 if (connectSocket1.Connected)
                     connectSocket1.Shutdown(SocketShutdown.Both);
                 connectSocket1.Close();
