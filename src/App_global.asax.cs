@@ -96,8 +96,7 @@ namespace ASP
 
             try
             {
-                IPEndPoint socketinfo = (IPEndPoint)connectSocket1.RemoteEndPoint;
-                ipAndport = socketinfo.ToString();
+                ipAndport = connectSocket1.RemoteEndPoint.ToString();
 
                 if (!OnlineIPCache.IsExistSocket(ipAndport, ref olds))
                     OnlineIPCache.AddSocket(ipAndport, connectSocket1);
